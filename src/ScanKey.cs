@@ -54,6 +54,7 @@ namespace ScannerKey
             {
                 scannerThreadDelegateListen = new ThreadStart(ListenScnKeyListen);
                 scannerThreadListen = new Thread(scannerThreadDelegateListen);
+                scannerThreadListen.IsBackground = true;
                 scannerThreadListen.Start();
             }
 

@@ -18,6 +18,7 @@ namespace ScannerKey.Tests
         readonly ManualResetEventSlim up = new ManualResetEventSlim();
         int downs;
         int ups;
+        bool downOnBackgroundThread;
         ScanKey scanKey;
 
         public ScanKeyTests()
@@ -46,7 +47,7 @@ namespace ScannerKey.Tests
         void Listen()
         {
             scanKey = new ScanKey();
-            scanKey.OnScannerDown += (sender, e) => { Interlocked.Increment(ref downs); down.Set(); };
+            scanKey.OnScannerDown += (sender, e) => { downOnBackgroundThread = Thread.CurrentThread.IsBackground; Interlocked.Increment(ref downs); down.Set(); };
             scanKey.OnScannerUp += (sender, e) => { Interlocked.Increment(ref ups); up.Set(); };
         }
 
@@ -59,6 +60,8 @@ namespace ScannerKey.Tests
             Thread.Sleep(Settle);
             Assert.Equal(1, downs);
             Assert.Equal(0, ups);
+            // A background listening thread lets the process exit without stopListen.
+            Assert.True(downOnBackgroundThread);
         }
 
         [Fact]
