@@ -47,10 +47,10 @@ namespace ScannerKey
 
         private void startKeyListen()
         {
-            bool pt38 = GpioSetInput(115);
-            bool pt39 = GpioSetInput(116);
+            bool setInput1 = GpioSetInput(115);
+            bool setInput2 = GpioSetInput(116);
             // If either line cannot be set as input, no thread starts and the events never fire.
-            if (pt38 && pt39)
+            if (setInput1 && setInput2)
             {
                 scannerThreadDelegateListen = new ThreadStart(ListenScnKeyListen);
                 scannerThreadListen = new Thread(scannerThreadDelegateListen);
