@@ -87,9 +87,9 @@ namespace ScannerKey
                         Thread.Sleep(20);
                         int reValue1 = -1;
                         int reValue2 = -1;
-                        bool getRelLevel1 = GpioGetLevel(115, ref reValue1);
-                        bool getRelLevel2 = GpioGetLevel(116, ref reValue2);
-                        if (getRelLevel1 && getRelLevel2)
+                        bool getReLevel1 = GpioGetLevel(115, ref reValue1);
+                        bool getReLevel2 = GpioGetLevel(116, ref reValue2);
+                        if (getReLevel1 && getReLevel2)
                         {
                             // Press is reported only if both lines read the same values twice, 20
                             // ms apart; a level that changed in that window is treated as bounce
